@@ -107,7 +107,7 @@ namespace Renvizo.Updater {
                 WebRequest.DefaultWebProxy = WebRequest.DefaultWebProxy;
             }
             else if (proxyURL == null || proxyURL.Length == 0 || proxyURL == "[Direct]") {
-                WebRequest.DefaultWebProxy = null;
+                WebRequest.DefaultWebProxy = new WebProxy();
             }
             else {
                 WebRequest.DefaultWebProxy = new WebProxy(proxyURL);

@@ -23,3 +23,50 @@ public class UpdateTests {
         }
     }
 }
+
+public class RegistryTests {
+    [Fact]
+    public void InstallsIntoTheFolderTheRegistryNamesTrimmedToOneThatExists() {
+        using (var u = new Updater()) {
+            string app = Path.Combine(u.Dir, "app");
+            u.Application(app);
+            u.Registry("InstallPath", app + "\"; ");
+            u.Served("a.txt", "new a");
+            u.Service();
+            u.Start();
+            u.Closes();
+            Assert.Equal("new a", File.ReadAllText(Path.Combine(app, "a.txt")));
+            Assert.Null(u.Read("a.txt"));
+            Assert.Equal(app, u.Launched(app));
+        }
+    }
+
+    [Fact]
+    public void CallsTheServiceAndDownloadsThroughTheProxyWithItsCredentials() {
+        using (var u = new Updater()) {
+            u.Config("Renvizo.Updater.UpdaterWS.UpdaterService", "http://updates.test:" + u.Port + "/UpdaterService.asmx");
+            u.Registry("ProxyURL", "http://127.0.0.1:" + u.Port);
+            u.Registry("ProxyUserName", "user");
+            u.Registry("ProxyPassword", "secret");
+            u.Served("a.txt", "new a");
+            u.Service("--proxy-auth", "user:secret");
+            u.Start();
+            u.Closes();
+            Assert.Equal("new a", u.Read("a.txt"));
+            Assert.Contains("\"POST http://updates.test:" + u.Port + "/UpdaterService.asmx HTTP/1.1\" 200", u.Log);
+            Assert.Contains("\"GET http://updates.test:" + u.Port + "/download/", u.Log);
+        }
+    }
+
+    [Fact]
+    public void UpdatesWithoutAProxyWhenDirect() {
+        using (var u = new Updater()) {
+            u.Registry("ProxyURL", "[Direct]");
+            u.Served("a.txt", "new a");
+            u.Service();
+            u.Start();
+            u.Closes();
+            Assert.Equal("new a", u.Read("a.txt"));
+        }
+    }
+}

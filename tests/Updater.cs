@@ -37,10 +37,14 @@ public sealed class Updater : IDisposable {
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Config("Renvizo.Updater.UpdaterWS.UpdaterService", "http://localhost:" + Port + "/UpdaterService.asmx");
-        // the application's exe, current in the install folder and on the service
-        Local("Renvizo.exe", "#!/bin/sh\npwd > launched.txt\n");
-        Served("Renvizo.exe", "#!/bin/sh\npwd > launched.txt\n");
-        Process.Start("chmod", "+x \"" + Path.Combine(Inst, "Renvizo.exe") + "\"").WaitForExit();
+        Application(Inst);
+    }
+
+    // the application's exe, current in its install folder and on the service
+    public void Application(string folder) {
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "Renvizo.exe"), Served("Renvizo.exe", "#!/bin/sh\npwd > launched.txt\n"));
+        Process.Start("chmod", "+x \"" + Path.Combine(folder, "Renvizo.exe") + "\"").WaitForExit();
     }
 
     public void Local(string name, string content) { File.WriteAllText(Path.Combine(Inst, name), content); }
@@ -50,7 +54,7 @@ public sealed class Updater : IDisposable {
         string folder = Path.Combine(Dir, "svc", App, set);
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, name), content);
-        return Path.Combine(folder, name);
+        return content;
     }
 
     public void Config(string key, string value) {
@@ -96,9 +100,10 @@ public sealed class Updater : IDisposable {
     // a key pressed in the updater's display
     public static void Key(string key) { Process.Start("xdotool", "key " + key).WaitForExit(); }
 
-    public string Launched() {
+    public string Launched(string folder = null) {
         Thread.Sleep(1000);
-        return Read("launched.txt")?.Trim();
+        string file = Path.Combine(folder ?? Inst, "launched.txt");
+        return File.Exists(file) ? File.ReadAllText(file).Trim() : null;
     }
 
     public static void Until(Func<bool> done, string what, int seconds = 60) {
