@@ -52,7 +52,7 @@ namespace Renvizo.Updater {
                 try {
                     Process p = Process.GetProcessById(pid);
                     if (p != null) {
-                        p.WaitForExit();
+                        while (!p.HasExited) Thread.Sleep(100);
                     }
                 } catch { }
             }
@@ -250,7 +250,7 @@ namespace Renvizo.Updater {
                     string fileFullName = GetPath(assembly.Location, fileName);
 
                     Assembly thisExe = Assembly.GetExecutingAssembly();
-                    if (fileFullName.ToUpper() == thisExe.Location.ToUpper())
+                    if (fileFullName.Replace("/", "\\").ToUpper() == thisExe.Location.Replace("/", "\\").ToUpper())
                         fileFullName += ".new";
 
                     if (File.Exists(fileFullName) == false || IsEqual(GetHash(fileFullName), assembly.Hash) == false) {

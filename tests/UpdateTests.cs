@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 public class UpdateTests {
@@ -67,6 +69,146 @@ public class RegistryTests {
             u.Start();
             u.Closes();
             Assert.Equal("new a", u.Read("a.txt"));
+        }
+    }
+}
+
+public class JobTests {
+    [Fact]
+    public void WritesItsOwnNewExeBesideItself() {
+        using (var u = new Updater()) {
+            u.Served("Renvizo Updater.exe", "next updater");
+            u.Service();
+            u.Start();
+            u.Closes();
+            Assert.Equal("next updater", u.Read("Renvizo Updater.exe.new"));
+            Assert.Equal(u.Inst, u.Launched());
+        }
+    }
+
+    [Fact]
+    public void InstallsTheStagingSetWhenStagingTxtIsInTheWorkingFolder() {
+        using (var u = new Updater()) {
+            File.WriteAllText(Path.Combine(u.Dir, "staging.txt"), "");
+            u.Served("a.txt", "new a");
+            u.Served("a.txt", "staged a", "staging");
+            u.Service();
+            u.Start();
+            u.Closes();
+            Assert.Equal("staged a", u.Read("a.txt"));
+        }
+    }
+
+    [Fact]
+    public void RegistersTheFilesTheServiceFlags() {
+        using (var u = new Updater()) {
+            u.Served("lib.dll", "MZ lib");
+            u.Service("--register", "lib.dll");
+            u.Start();
+            u.Closes();
+            Assert.Equal(Path.Combine(u.Inst, "lib.dll") + "\n", File.ReadAllText(Path.Combine(u.Dir, "home/regsvr32.log")));
+            Assert.Equal(u.Inst, u.Launched());
+        }
+    }
+
+    [Fact]
+    public void WaitsForTheCallerToExit() {
+        using (var u = new Updater())
+        using (var caller = Process.Start("sleep", "60")) {
+            u.Served("a.txt", "new a");
+            u.Service();
+            u.Start(caller.Id.ToString());
+            Thread.Sleep(3000);
+            Assert.Equal("", u.Log);
+            caller.Kill();
+            u.Closes();
+            Assert.Equal("new a", u.Read("a.txt"));
+        }
+    }
+
+    [Fact]
+    public void ShowsTheUsageForAPidThatIsNotANumber() {
+        using (var u = new Updater()) {
+            u.Served("a.txt", "new a");
+            u.Service();
+            u.Start("abc");
+            Updater.Until(() => Updater.Window("^OK$"), "the message");
+            Updater.Key("Return");
+            Thread.Sleep(2000);
+            Assert.True(u.Running);
+            Assert.Equal("", u.Log);
+            Assert.Null(u.Read("a.txt"));
+        }
+    }
+}
+
+public class FailureTests {
+    [Fact]
+    public void ShowsTheFaultOfAnUnknownApplicationAndInstallsNothing() {
+        using (var u = new Updater()) {
+            u.Served("a.txt", "new a");
+            u.Service();
+            u.Start("0", Guid.NewGuid().ToString());
+            Updater.Until(() => Updater.Window("^Unknown application"), "the message in the window");
+            Assert.True(u.Running);
+            Assert.Null(u.Read("a.txt"));
+            Assert.Null(u.Launched());
+        }
+    }
+
+    // each file as it was: a.txt outdated, c.txt missing
+    static void Unchanged(Updater u) {
+        Assert.Equal("old a", u.Read("a.txt"));
+        Assert.Null(u.Read("c.txt"));
+        Assert.Empty(Directory.GetFiles(u.Inst, "*.bak"));
+        Assert.Null(u.Launched());
+    }
+
+    static Updater Outdated() {
+        var u = new Updater();
+        u.Local("a.txt", "old a");
+        u.Served("a.txt", "new a");
+        u.Served("c.txt", "new c");
+        return u;
+    }
+
+    [Fact]
+    public void RestoresTheBackupsWhenAFlaggedFileCannotBeRegistered() {
+        using (var u = Outdated()) {
+            u.Served("lib.dll", "no module");
+            u.Service("--register", "lib.dll");
+            u.Start();
+            Updater.Until(() => Updater.Window("^OK$"), "the message");
+            Updater.Key("Return");
+            u.Closes();
+            Unchanged(u);
+            Assert.Null(u.Read("lib.dll"));
+        }
+    }
+
+    [Fact]
+    public void RestoresTheBackupsWhenAnExtractedFileFailsVerification() {
+        using (var u = Outdated()) {
+            u.Service("--delay", "2");
+            u.Start();
+            Updater.Until(() => Updater.Window("^Downloading files$"), "the downloads");
+            u.Served("c.txt", "changed on the service");
+            Updater.Until(() => Updater.Window("^OK$"), "the message");
+            Updater.Key("Return");
+            u.Closes();
+            Unchanged(u);
+        }
+    }
+
+    [Fact]
+    public void CancelWithEscapeStopsBeforeTheBackupsAndCloses() {
+        using (var u = Outdated()) {
+            u.Service("--delay", "2");
+            u.Start();
+            Updater.Until(() => Updater.Window("^Downloading files$"), "the downloads");
+            Updater.Key("Escape");
+            u.Closes();
+            Unchanged(u);
         }
     }
 }

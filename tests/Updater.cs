@@ -12,6 +12,8 @@ using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)] // the windows share one display
+
 // One updater run as a user starts it: a copy of the build folder as the install folder, its own
 // HOME (so its own registry), and the update service stand-in on a free loopback port.
 public sealed class Updater : IDisposable {
@@ -97,8 +99,13 @@ public sealed class Updater : IDisposable {
 
     public void Closes() { Until(() => updater.HasExited, "the updater to close"); }
 
-    // a key pressed in the updater's display
+    // a key pressed in the updater's display; a window there whose name (a label's text) fits
     public static void Key(string key) { Process.Start("xdotool", "key " + key).WaitForExit(); }
+    public static bool Window(string name) {
+        Process p = Process.Start(new ProcessStartInfo("xdotool", "search --name \"" + name + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        p.WaitForExit();
+        return p.ExitCode == 0;
+    }
 
     public string Launched(string folder = null) {
         Thread.Sleep(1000);
