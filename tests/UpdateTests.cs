@@ -37,7 +37,7 @@ public class RegistryTests {
             u.Service();
             u.Start();
             u.Closes();
-            Assert.Equal("new a", File.ReadAllText(Path.Combine(app, "a.txt")));
+            Assert.Equal("new a", u.Read("a.txt", app));
             Assert.Null(u.Read("a.txt"));
             Assert.Equal(app, u.Launched(app));
         }

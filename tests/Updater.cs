@@ -50,7 +50,7 @@ public sealed class Updater : IDisposable {
     }
 
     public void Local(string name, string content) { File.WriteAllText(Path.Combine(Inst, name), content); }
-    public string Read(string name) { string f = Path.Combine(Inst, name); return File.Exists(f) ? File.ReadAllText(f) : null; }
+    public string Read(string name, string folder = null) { string f = Path.Combine(folder ?? Inst, name); return File.Exists(f) ? File.ReadAllText(f) : null; }
 
     public string Served(string name, string content, string set = "release") {
         string folder = Path.Combine(Dir, "svc", App, set);
@@ -109,13 +109,12 @@ public sealed class Updater : IDisposable {
 
     public string Launched(string folder = null) {
         Thread.Sleep(1000);
-        string file = Path.Combine(folder ?? Inst, "launched.txt");
-        return File.Exists(file) ? File.ReadAllText(file).Trim() : null;
+        return Read("launched.txt", folder)?.Trim();
     }
 
-    public static void Until(Func<bool> done, string what, int seconds = 60) {
+    public static void Until(Func<bool> done, string what) {
         for (var watch = Stopwatch.StartNew(); !done(); Thread.Sleep(200))
-            if (watch.Elapsed.TotalSeconds > seconds) throw new TimeoutException("waited for " + what);
+            if (watch.Elapsed.TotalSeconds > 60) throw new TimeoutException("waited for " + what);
     }
 
     public void Dispose() {
