@@ -102,7 +102,7 @@ public sealed class Updater : IDisposable {
     // a key pressed in the updater's display; a window there whose name (a label's text) fits
     public static void Key(string key) { Process.Start("xdotool", "key " + key).WaitForExit(); }
     public static bool Window(string name) {
-        Process p = Process.Start(new ProcessStartInfo("xdotool", "search --name \"" + name + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        Process p = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"" + name + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
         p.WaitForExit();
         return p.ExitCode == 0;
     }
