@@ -28,6 +28,7 @@ namespace Renvizo.Updater {
         private string pathRegistryKey;
         private System.Windows.Forms.Label lblMessage;
         private Thread thread;
+        private Mutex mutex;
         private bool abort;
         private System.ComponentModel.Container components = null;
         private System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(UpdateForm));
@@ -99,6 +100,7 @@ namespace Renvizo.Updater {
                             TargetDir = TargetDir.Remove(TargetDir.Length - 1);
                         }
                     }
+                    key.Close();
                 }
             }
 
@@ -127,7 +129,7 @@ namespace Renvizo.Updater {
 
             if( guid.Length > 0 && exeName.Length > 0 ) {
                 bool createdNew = false;
-                new Mutex(true, "Updater " + applicationGUID.ToString(), out createdNew);
+                mutex = new Mutex(true, "Updater " + applicationGUID.ToString(), out createdNew);
                 try {
                     if( createdNew ) {
                         thread = new Thread(new ThreadStart(CheckAndUpdate));
@@ -190,7 +192,7 @@ namespace Renvizo.Updater {
         private delegate void MyCloseDelegate();
         private void MyClose() {
             if( InvokeRequired )
-                Invoke(new MyCloseDelegate(MyClose));
+                BeginInvoke(new MyCloseDelegate(MyClose));
             else
                 Close();
         }
@@ -201,6 +203,7 @@ namespace Renvizo.Updater {
             public byte[] Data;
             public byte[] Hash;
             public bool Register;
+            public bool BackedUp;
 
             public FileInfo(Guid guid, string fileName, byte[] hash, bool register) {
                 Guid = guid;
@@ -294,13 +297,14 @@ namespace Renvizo.Updater {
                     SetMessageAndValue("Backing up files", 0);
                     foreach (FileInfo fi in fileNames) {
                         if (abort)
-                            return;
+                            throw new OperationCanceledException();
                         SetMessageAndValue("Backing up files", (count++ * 100) / fileNames.Count);
                         if (File.Exists(fi.FileName)) {
                             if (File.Exists(fi.FileName + ".bak"))
                                 File.Delete(fi.FileName + ".bak");
                             File.Move(fi.FileName, fi.FileName + ".bak");
                         }
+                        fi.BackedUp = true;
                     }
                             
                     byte[] buffer = new byte[102400];
@@ -308,23 +312,22 @@ namespace Renvizo.Updater {
                     SetMessageAndValue("Extracting files", 0);
                     foreach (FileInfo fi in fileNames) {
                         if (abort)
-                            return;
+                            throw new OperationCanceledException();
 
                         SetMessageAndValue("Extracting files", (count++ * 100) / fileNames.Count);
 
                         MemoryStream ms = new MemoryStream(fi.Data);
                         GZipInputStream gzip = new GZipInputStream(ms);
                         try {
-                            Stream s = new FileStream(fi.FileName, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                            int res = 0;
-                            while ((res = gzip.Read(buffer, 0, buffer.Length)) > 0) {
-                                s.Write(buffer, 0, res);
+                            using (Stream s = new FileStream(fi.FileName, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
+                                int res = 0;
+                                while ((res = gzip.Read(buffer, 0, buffer.Length)) > 0) {
+                                    s.Write(buffer, 0, res);
+                                }
                             }
-                            s.Close();
                         } catch (Exception e) {
-                            MessageBox.Show(
-                                string.Format("Unable to write to {0}\nError is {1}\nPlease make sure all programs are closed, including Internet Explorer and try again", fi.FileName, e.Message), "Renvizo Updater");
-                            return;
+                            throw new Exception(
+                                string.Format("Unable to write to {0}\nError is {1}\nPlease make sure all programs are closed, including Internet Explorer and try again", fi.FileName, e.Message));
                         }
                         gzip.Close();
                     }
@@ -333,7 +336,7 @@ namespace Renvizo.Updater {
                     SetMessageAndValue("Verifying files", 0);
                     foreach (FileInfo fi in fileNames) {
                         if (abort)
-                            return;
+                            throw new OperationCanceledException();
                         SetMessageAndValue("Verifying files", (count++ * 100) / fileNames.Count);
                         byte[] hash = GetHash(fi.FileName);
 
@@ -346,7 +349,7 @@ namespace Renvizo.Updater {
                     SetMessageAndValue("Registering files", 0);
                     foreach (FileInfo fi in fileNames) {
                         if (abort)
-                            return;
+                            throw new OperationCanceledException();
 
                         SetMessageAndValue("Registering files", (count++ * 100) / fileNames.Count);
                         if (fi.Register) {
@@ -368,6 +371,7 @@ namespace Renvizo.Updater {
 
                     SetMessageAndValue("Cleaning Up", 0);
                     foreach (FileInfo fi in fileNames) {
+                        fi.BackedUp = false;
                         try {
                             string tmp = fi.FileName + ".bak";
                             if (File.Exists(tmp)) {
@@ -395,13 +399,16 @@ namespace Renvizo.Updater {
                 } catch( Exception e ) {
                     foreach (FileInfo fi in fileNames) {
                         try {
+                            if (fi.BackedUp == false)
+                                continue;
                             if (File.Exists(fi.FileName))
                                 File.Delete(fi.FileName);
                             if (File.Exists(fi.FileName + ".bak"))
                                 File.Move(fi.FileName + ".bak", fi.FileName);
                         } catch { }
                     }
-                    MessageBox.Show(e.Message, "Renvizo Updater");
+                    if (abort == false)
+                        MessageBox.Show(e.Message, "Renvizo Updater");
                 }
 
             } catch(Exception e) {

@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the update web service (UpdaterWS.UpdaterService) and its download host.
 
-SOAP 1.1 on 127.0.0.1:PORT for the files in ROOT/<application GUID>/release/ (staging/ when the
-updater asks for the staging set): GetUpdaterAssembliesExt lists them, GetAssemblyVersionUrl gives
+SOAP 1.1 on 127.0.0.1:PORT for the files in ROOT/<application GUID>/release/ and its sub-folders
+(staging/ when the updater asks for the staging set): GetUpdaterAssembliesExt lists them, GetAssemblyVersionUrl gives
 the URL where this server sends one gzip-compressed. A request in absolute form is served too, so
 the server also stands in for a proxy; with --proxy-auth such a request needs those credentials.
 Each request is logged on stderr.
@@ -24,15 +24,17 @@ def assemblies(application, staging):
     if not os.path.isdir(folder):
         raise LookupError("Unknown application %s" % application)
     items = ""
-    for name in sorted(os.listdir(folder)):
-        path = os.path.join(folder, name)
-        with open(path, "rb") as f:
-            digest = hashlib.md5(f.read()).digest()
-        version = str(uuid.UUID(bytes=hashlib.md5(path.encode() + digest).digest()))
-        versions[version] = path
-        items += ("<UpdaterAssembly><FileName>%s</FileName><Location>%%TargetDir%%</Location><Hash>%s</Hash>"
-                  "<AssemblyVersionGuid>%s</AssemblyVersionGuid><Register>%s</Register></UpdaterAssembly>"
-                  % (escape(name), base64.b64encode(digest).decode(), version, str(name in args.register).lower()))
+    for root, _, names in sorted(os.walk(folder)):  # a sub-folder's files go to that sub-folder of %TargetDir%
+        for name in sorted(names):
+            path = os.path.join(root, name)
+            with open(path, "rb") as f:
+                digest = hashlib.md5(f.read()).digest()
+            version = str(uuid.UUID(bytes=hashlib.md5(path.encode() + digest).digest()))
+            versions[version] = path
+            items += ("<UpdaterAssembly><FileName>%s</FileName><Location>%%TargetDir%%%s</Location><Hash>%s</Hash>"
+                      "<AssemblyVersionGuid>%s</AssemblyVersionGuid><Register>%s</Register></UpdaterAssembly>"
+                      % (escape(name), escape(root[len(folder):]), base64.b64encode(digest).decode(), version,
+                         str(name in args.register).lower()))
     return items
 
 

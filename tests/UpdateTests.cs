@@ -132,8 +132,7 @@ public class JobTests {
             u.Served("a.txt", "new a");
             u.Service();
             u.Start("abc");
-            Updater.Until(() => Updater.Window("^OK$"), "the message");
-            Updater.Key("Return");
+            Updater.AnswerTheMessage();
             Thread.Sleep(2000);
             Assert.True(u.Running);
             Assert.Equal("", u.Log);
@@ -178,8 +177,7 @@ public class FailureTests {
             u.Served("lib.dll", "no module");
             u.Service("--register", "lib.dll");
             u.Start();
-            Updater.Until(() => Updater.Window("^OK$"), "the message");
-            Updater.Key("Return");
+            Updater.AnswerTheMessage();
             u.Closes();
             Unchanged(u);
             Assert.Null(u.Read("lib.dll"));
@@ -193,8 +191,62 @@ public class FailureTests {
             u.Start();
             Updater.Until(() => Updater.Window("^Downloading files$"), "the downloads");
             u.Served("c.txt", "changed on the service");
-            Updater.Until(() => Updater.Window("^OK$"), "the message");
-            Updater.Key("Return");
+            Updater.AnswerTheMessage();
+            u.Closes();
+            Unchanged(u);
+        }
+    }
+
+    [Fact]
+    public void RestoresTheBackupsWhenAFileCannotBeWritten() {
+        using (var u = Outdated()) {
+            u.Served("sub/d.txt", "new d"); // into a folder that the install doesn't have
+            u.Service();
+            u.Start();
+            Updater.AnswerTheMessage();
+            u.Closes();
+            Unchanged(u);
+        }
+    }
+
+    [Fact]
+    public void KeepsTheInstalledFilesWhenTheApplicationFailsToStart() {
+        using (var u = Outdated()) {
+            u.Service();
+            u.Start("0", Updater.App, "Missing.exe");
+            Updater.AnswerTheMessage();
+            u.Closes();
+            Assert.Equal("new a", u.Read("a.txt"));
+            Assert.Equal("new c", u.Read("c.txt"));
+            Assert.Empty(Directory.GetFiles(u.Inst, "*.bak"));
+        }
+    }
+
+    [Fact]
+    public void CancelWhileRegisteringRestoresTheBackupsAndCloses() {
+        using (var u = Outdated()) {
+            u.Served("lib.dll", "MZ lib");
+            u.Served("z.txt", "new z");
+            u.RegisterSeconds = "3";
+            u.Service("--register", "lib.dll");
+            u.Start();
+            Updater.Until(() => Updater.Window("^Registering files$"), "the registration");
+            Updater.Key("Escape");
+            u.Closes();
+            Unchanged(u);
+            Assert.Null(u.Read("z.txt"));
+        }
+    }
+
+    [Fact]
+    public void CancelClosesWhenTheDownloadThenFails() {
+        using (var u = Outdated()) {
+            u.Service("--delay", "2");
+            u.Start();
+            Updater.Until(() => Updater.Window("^Downloading files$"), "the downloads");
+            Updater.Key("Escape");
+            u.StopService();
+            Updater.AnswerTheMessage();
             u.Closes();
             Unchanged(u);
         }

@@ -24,6 +24,7 @@ public sealed class Updater : IDisposable {
     readonly StringBuilder log = new StringBuilder();
     readonly Dictionary<string, string> registry = new Dictionary<string, string>();
     Process service, updater;
+    public string RegisterSeconds = "0"; // how long the regsvr32 stand-in takes
 
     static string Meta(string key) {
         return typeof(Updater).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value;
@@ -53,9 +54,9 @@ public sealed class Updater : IDisposable {
     public string Read(string name, string folder = null) { string f = Path.Combine(folder ?? Inst, name); return File.Exists(f) ? File.ReadAllText(f) : null; }
 
     public string Served(string name, string content, string set = "release") {
-        string folder = Path.Combine(Dir, "svc", App, set);
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, name), content);
+        string file = Path.Combine(Dir, "svc", App, set, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, content);
         return content;
     }
 
@@ -84,6 +85,8 @@ public sealed class Updater : IDisposable {
         Until(() => { try { new TcpClient("127.0.0.1", Port).Close(); return true; } catch (SocketException) { return false; } }, "the service to listen");
     }
 
+    public void StopService() { service.Kill(); service.WaitForExit(); }
+
     public string Log { get { lock (log) return log.ToString(); } }
 
     public void Start(params string[] args) {
@@ -91,6 +94,7 @@ public sealed class Updater : IDisposable {
             UseShellExecute = false, WorkingDirectory = Dir };
         info.EnvironmentVariables["HOME"] = Path.Combine(Dir, "home");
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
+        info.EnvironmentVariables["REGSVR32_DELAY"] = RegisterSeconds;
         info.EnvironmentVariables["PATH"] = Meta("Stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
         updater = Process.Start(info);
     }
@@ -105,6 +109,11 @@ public sealed class Updater : IDisposable {
         Process p = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"" + name + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
         p.WaitForExit();
         return p.ExitCode == 0;
+    }
+
+    public static void AnswerTheMessage() {
+        Until(() => Window("^OK$"), "the message");
+        Key("Return");
     }
 
     public string Launched(string folder = null) {
