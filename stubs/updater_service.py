@@ -2,9 +2,10 @@
 """Stand-in for the update web service (UpdaterWS.UpdaterService) and its download host.
 
 SOAP 1.1 on 127.0.0.1:PORT for the files in ROOT/<application GUID>/release/ and its sub-folders
-(staging/ when the updater asks for the staging set): GetUpdaterAssembliesExt lists them, GetAssemblyVersionUrl gives
-the URL where this server sends one gzip-compressed. A request in absolute form is served too, so
-the server also stands in for a proxy; with --proxy-auth such a request needs those credentials.
+(staging/ when the updater asks for the staging set): GetUpdaterAssembliesExt lists them,
+GetAssemblyVersionUrl gives the URL where this server sends one gzip-compressed. A request in
+absolute form is served too, so the server also stands in for a proxy; with --proxy-auth such a
+request needs those credentials.
 Each request is logged on stderr.
 Usage: updater_service.py ROOT PORT [--register NAME ...] [--delay SECONDS] [--proxy-auth USER:PASSWORD]
 """
