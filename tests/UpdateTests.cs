@@ -73,7 +73,7 @@ public class RegistryTests {
     }
 }
 
-public class JobTests {
+public class StartAndInstallTests {
     [Fact]
     public void WritesItsOwnNewExeBesideItself() {
         using (var u = new Updater()) {
